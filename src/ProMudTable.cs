@@ -195,7 +195,7 @@ public class ProMudTable<T> : ComponentBase
                     pTh.OpenComponent<MudTableSortLabel<T>>(25);
                     pTh.AddAttribute(26, "InitialDirection", pColumn.InitialDirection);
                     // Sorting compares the text each column's Display delegate returns for a row.
-                    pTh.AddAttribute(27, "SortBy", new Func<T, object>(x => pColumn.Display(x)));
+                    pTh.AddAttribute(27, "SortBy", new Func<T, object>(x => pColumn.Display?.Invoke(x)));
                     pTh.AddAttribute(28, "ChildContent", (RenderFragment)(pLabel => pLabel.AddContent(29, pColumn.Title)));
                     pTh.CloseComponent();
                 }));

@@ -61,10 +61,15 @@ public class ProMudTableTests : IAsyncLifetime
         {
             t.Columns.Add("Name", x => x.Name);
             t.Columns.Add("Id", x => x.Id ?? "-");
+            t.Columns.AddIcon("Icon", (x, c) => c.Text = x.Name);
         });
 
-        Assert.Equal(new[] { "Name", "Id" }, pTable.FindAll("th").Select(x => x.TextContent));
-        Assert.Equal(new[] { "b", "1" }, pTable.Find("tbody tr").QuerySelectorAll("td").Select(x => x.TextContent));
+        Assert.Equal(new[] { "Name", "Id", "Icon" }, pTable.FindAll("th").Select(x => x.TextContent));
+        Assert.Equal(new[] { "b", "1", "b" }, pTable.Find("tbody tr").QuerySelectorAll("td").Select(x => x.TextContent));
+
+        // A column without Display text leaves the rows in place.
+        pTable.FindAll(".mud-table-sort-label")[2].Click();
+        Assert.Equal(new[] { "b", "a", "c" }, FirstCells(pTable));
 
         pTable.FindAll(".mud-table-sort-label")[0].Click();
         Assert.Equal(new[] { "a", "b", "c" }, FirstCells(pTable));
