@@ -182,6 +182,7 @@ public class ProMudTable<T> : ComponentBase
         vBuilder.AddAttribute(16, "Loading", IsLoading);
         vBuilder.AddAttribute(17, "LoadingProgressColor", Color.Info);
         vBuilder.AddAttribute(18, "MultiSelection", MultiSelection);
+        vBuilder.AddAttribute(10, "SelectedItems", SelectedItems);
         vBuilder.AddAttribute(19, "SelectedItemChanged", EventCallback.Factory.Create<T>(this, OnSelectedItemChanged));
         vBuilder.AddAttribute(20, "SortLabel", "Sort By");
         vBuilder.AddAttribute(21, "Dense", true);

@@ -189,6 +189,23 @@ public class ProMudTableTests : IAsyncLifetime
     }
 
     [Fact]
+    public void MultiSelection_FillsSelectedItems_AndRowClickRaisesSelectedItemChanged()
+    {
+        var pSelected = new HashSet<Row>();
+        var pChanges = 0;
+        var pTable = RenderTable(t => t.Columns.Add("Name", x => x.Name), p => p
+            .Add(x => x.MultiSelection, true)
+            .Add(x => x.SelectedItems, pSelected)
+            .Add(x => x.SelectedItemChanged, () => pChanges++));
+
+        pTable.FindAll("tbody tr")[0].QuerySelector("input").Change(true);
+        Assert.Equal(new[] { mItems[0] }, pSelected);
+
+        pTable.FindAll("tbody tr")[1].Click();
+        Assert.Equal(1, pChanges);
+    }
+
+    [Fact]
     public async Task LoadingAndItems_OverlayShows_AndSetItemsReplacesRowsAndTicks()
     {
         Table pInstance = null;
