@@ -152,14 +152,13 @@ public class ProMudTableTests : IAsyncLifetime
     public void RowChecker_TracksTicks_ChecksAll_AndIsAddedOnce()
     {
         Table.OnRowCheckedArgs pChecked = null;
-        Table pInstance = null;
         var pTable = RenderTable(t =>
         {
-            pInstance = t;
             t.OnGetId = x => x.Id;
             t.OnRowChecked = x => pChecked = x;
             t.Columns.AddRowChecker();
         });
+        var pInstance = pTable.Instance;
 
         var pRows = pTable.FindAll("tbody tr");
         // The row whose id is null has no box.
@@ -208,14 +207,13 @@ public class ProMudTableTests : IAsyncLifetime
     [Fact]
     public async Task LoadingAndItems_OverlayShows_AndSetItemsReplacesRowsAndTicks()
     {
-        Table pInstance = null;
         var pTable = RenderTable(t =>
         {
-            pInstance = t;
             t.OnGetId = x => x.Id;
             t.Columns.Add("Name", x => x.Name);
             t.Columns.AddRowChecker();
         });
+        var pInstance = pTable.Instance;
         pInstance.CheckAll(true);
 
         await pTable.InvokeAsync(() => pInstance.SetIsLoading(true));
