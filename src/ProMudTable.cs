@@ -57,6 +57,9 @@ public class ProMudTable<T> : ComponentBase
     public HashSet<T> SelectedItems { get; set; }
 
     [Parameter]
+    public EventCallback<HashSet<T>> SelectedItemsChanged { get; set; }
+
+    [Parameter]
     public bool IsLoading { get; set; }
 
     public Dictionary<string, bool> CheckedRows
@@ -183,6 +186,7 @@ public class ProMudTable<T> : ComponentBase
         vBuilder.AddAttribute(17, "LoadingProgressColor", Color.Info);
         vBuilder.AddAttribute(18, "MultiSelection", MultiSelection);
         vBuilder.AddAttribute(10, "SelectedItems", SelectedItems);
+        vBuilder.AddAttribute(80, "SelectedItemsChanged", SelectedItemsChanged);
         vBuilder.AddAttribute(19, "SelectedItemChanged", EventCallback.Factory.Create<T>(this, OnSelectedItemChanged));
         vBuilder.AddAttribute(20, "SortLabel", "Sort By");
         vBuilder.AddAttribute(21, "Dense", true);

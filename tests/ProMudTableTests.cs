@@ -188,17 +188,20 @@ public class ProMudTableTests : IAsyncLifetime
     }
 
     [Fact]
-    public void MultiSelection_FillsSelectedItems_AndRowClickRaisesSelectedItemChanged()
+    public void MultiSelection_FillsBoundSelectedItems_AndRowClickRaisesSelectedItemChanged()
     {
         var pSelected = new HashSet<Row>();
+        HashSet<Row> pBound = null;
         var pChanges = 0;
         var pTable = RenderTable(t => t.Columns.Add("Name", x => x.Name), p => p
             .Add(x => x.MultiSelection, true)
-            .Add(x => x.SelectedItems, pSelected)
+            .Bind(x => x.SelectedItems, pSelected, x => pBound = x)
             .Add(x => x.SelectedItemChanged, () => pChanges++));
 
         pTable.FindAll("tbody tr")[0].QuerySelector("input").Change(true);
         Assert.Equal(new[] { mItems[0] }, pSelected);
+        // A page that binds SelectedItems is told of the new selection.
+        Assert.Equal(new[] { mItems[0] }, pBound);
 
         pTable.FindAll("tbody tr")[1].Click();
         Assert.Equal(1, pChanges);
