@@ -317,7 +317,7 @@ public class ProMudTable<T> : ComponentBase
                         pCell.OpenElement(69, "div");
                         pCell.AddAttribute(70, "class", "d-flex align-center gap-1");
                         pCell.OpenComponent<MudIcon>(71);
-                        pCell.AddAttribute(72, "Size", Size.Medium);
+                        pCell.AddAttribute(72, "Size", pCellIcon.Size);
                         pCell.AddAttribute(73, "Icon", pCellIcon.Icon);
                         pCell.AddAttribute(74, "Color", pCellIcon.Color);
                         pCell.AddAttribute(75, "Title", pCellIcon.Title);
@@ -457,7 +457,7 @@ public class ProMudTable<T> : ComponentBase
 
     public class CellIcon
     {
-        public Size Size;
+        public Size Size = Size.Medium;
         public string Icon;
         public Color Color;
         public string Title;
