@@ -234,7 +234,7 @@ public class ProMudTable<T> : ComponentBase
                         pCell.AddAttribute(35, "Type", pArgs.Type);
                         // DynamicComponent passes each dictionary entry to the component as the
                         // parameter of the same name.
-                        pCell.AddAttribute(36, "Parameters", (IDictionary<string, object>)pArgs.Values);
+                        pCell.AddAttribute(36, "Parameters", pArgs.Values);
                         pCell.CloseComponent();
                     }
                 }));
@@ -266,7 +266,7 @@ public class ProMudTable<T> : ComponentBase
                             pMenu.OpenComponent<MudMenuItem>(51);
                             // Tag carries the item so the menu entry can be matched back to its
                             // DropDownItem.
-                            pMenu.AddAttribute(52, "Tag", (object)pDropDownItem);
+                            pMenu.AddAttribute(52, "Tag", pDropDownItem);
                             // Touch and click are both wired to the same handler, so the page
                             // receives the row, column and item for either input.
                             pMenu.AddAttribute(53, "OnTouch", EventCallback.Factory.Create<TouchEventArgs>(this, () => OnMudMenuItemClicked(vRowData, pColumn, pDropDownItem)));
