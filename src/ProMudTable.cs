@@ -185,8 +185,6 @@ public class ProMudTable<T> : ComponentBase
         vBuilder.AddAttribute(16, "Loading", IsLoading);
         vBuilder.AddAttribute(17, "LoadingProgressColor", Color.Info);
         vBuilder.AddAttribute(18, "MultiSelection", MultiSelection);
-        vBuilder.AddAttribute(10, "SelectedItems", SelectedItems);
-        vBuilder.AddAttribute(80, "SelectedItemsChanged", SelectedItemsChanged);
         vBuilder.AddAttribute(19, "SelectedItemChanged", EventCallback.Factory.Create<T>(this, OnSelectedItemChanged));
         vBuilder.AddAttribute(20, "SortLabel", "Sort By");
         vBuilder.AddAttribute(21, "Dense", true);
@@ -208,6 +206,8 @@ public class ProMudTable<T> : ComponentBase
             }
         }));
         vBuilder.AddAttribute(30, "RowTemplate", (RenderFragment<T>)(vRowData => pRow => BuildRow(pRow, vRowData)));
+        vBuilder.AddAttribute(80, "SelectedItems", SelectedItems);
+        vBuilder.AddAttribute(81, "SelectedItemsChanged", SelectedItemsChanged);
         vBuilder.CloseComponent();
 
         vBuilder.CloseElement();
